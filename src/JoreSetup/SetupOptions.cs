@@ -5,7 +5,7 @@ namespace JoreSetup
         public const string DefaultCatalogUrl = "https://launcher.example/launcher/mods.php";
 
         public static readonly string FolderName =
-            Jore.Shared.InstallLayout.Current.IsTorvomex ? "TORVOMEX" : "JORE";
+            Jore.Shared.InstallLayout.Current.IsJotac ? "TORVOMEX" : "JORE";
 
         /// <summary>
         /// Static initializers run in textual order, so FolderName must stay above this line. If it
@@ -13,7 +13,7 @@ namespace JoreSetup
         /// </summary>
         public static readonly string DefaultTarget = string.Concat(@"C:\Games\", FolderName);
 
-        public string OldTorvomexFolder { get; set; }
+        public string? OldJotacFolder { get; set; }
 
         public string TargetDirectory { get; set; } = DefaultTarget;
 
@@ -25,7 +25,7 @@ namespace JoreSetup
         // and TORVOMEX packages to stage.
         public string SourceUrl { get; set; } = DefaultSourceUrl;
         public static readonly string DefaultSourceUrl =
-            Jore.Shared.InstallLayout.Current.IsTorvomex
+            Jore.Shared.InstallLayout.Current.IsJotac
                 ? "https://launcher.example/files/installer/torvomex/setup.json"
                 : "https://launcher.example/files/installer/setup.json";
 

@@ -8,13 +8,13 @@ namespace JoreSetup
         /// install.
         /// </summary>
         public PackageInfo Launcher = new PackageInfo();
-        public PackageInfo Torvomex = new PackageInfo();
+        public PackageInfo Jotac = new PackageInfo();
 
         // Download payload of both packages.
-        public long DownloadBytes => Launcher.SizeBytes + Torvomex.SizeBytes;
+        public long DownloadBytes => Launcher.SizeBytes + Jotac.SizeBytes;
 
         // Space the two packages' unpacked contents occupy.
-        public long InstalledBytes => Launcher.UnpackedBytes + Torvomex.UnpackedBytes;
+        public long InstalledBytes => Launcher.UnpackedBytes + Jotac.UnpackedBytes;
 
         // Peak during install: both downloaded packages + the installed tree.
         public long NeededWhileInstalling => DownloadBytes + InstalledBytes;

@@ -1,0 +1,4 @@
+namespace JoreSetup
+{
+    public enum StepState { Waiting, Active, Done, Failed }
+}
