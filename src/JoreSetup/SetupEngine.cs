@@ -234,7 +234,7 @@ namespace JoreSetup
                 downloadedNow > 0 && totalBytes > done ? TimeSpan.FromSeconds((totalBytes - done) / rate) : (TimeSpan?)null);
         }
 
-        private async Task CopyAsync(Stream from, Stream to, Action<int> copied, CancellationToken token)
+        private static async Task CopyAsync(Stream from, Stream to, Action<int> copied, CancellationToken token)
         {
             var buffer = new byte[81920];
             int n;
