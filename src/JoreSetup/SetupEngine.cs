@@ -107,9 +107,7 @@ namespace JoreSetup
         public static string? CheckOutsideOldJotac(string target, string? oldJotacFolder)
         {
             if (string.IsNullOrEmpty(oldJotacFolder)) return null;
-            string folder = Trim(Path.GetFullPath(target)) + Path.DirectorySeparatorChar;
-            string old = Trim(Path.GetFullPath(oldJotacFolder)) + Path.DirectorySeparatorChar;
-            return folder.StartsWith(old, StringComparison.OrdinalIgnoreCase)
+            return FolderPrefix(target).StartsWith(FolderPrefix(oldJotacFolder), StringComparison.OrdinalIgnoreCase)
                 ? "Choose a folder outside the old JO:TAC folder: that folder is to be deleted after the move."
                 : null;
         }
@@ -138,6 +136,9 @@ namespace JoreSetup
         }
 
         private static string Trim(string path) => path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        /// <summary>The full path with one separator at its end, so a prefix test stops at whole folder names.</summary>
+        internal static string FolderPrefix(string folder) => Trim(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+        private static long Length(string file) => File.Exists(file) ? new FileInfo(file).Length : 0;
         private static bool IsHttp(string url)
             => url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
 
@@ -252,7 +253,7 @@ namespace JoreSetup
         {
             string file = Path.Combine(staging, package.FileName);
             string detail = "Downloading " + package.FileName;
-            bool complete = File.Exists(file) && package.SizeBytes > 0 && new FileInfo(file).Length == package.SizeBytes;
+            bool complete = package.SizeBytes > 0 && Length(file) == package.SizeBytes;
             if (complete) reporter.Log(package.FileName + " is already downloaded.");
             else if (!IsHttp(package.Url))
             {
@@ -281,7 +282,7 @@ namespace JoreSetup
                         token.ThrowIfCancellationRequested();
                         if (!IsConnectionLost(e) || ++attempt >= MaxAttempts) throw;
                         reporter.Log($"Connection lost (attempt {attempt}): {e.Message}");
-                        await CountdownAsync(attempt, File.Exists(file) ? new FileInfo(file).Length : 0, token);
+                        await CountdownAsync(attempt, Length(file), token);
                     }
                 }
             }
@@ -305,7 +306,7 @@ namespace JoreSetup
         /// <summary>One request for the rest of the file; dataFlows is called on every piece that arrives.</summary>
         private async Task FetchAsync(StepId id, PackageInfo package, string file, string detail, Action dataFlows, CancellationToken token)
         {
-            long have = File.Exists(file) ? new FileInfo(file).Length : 0;
+            long have = Length(file);
             var request = new HttpRequestMessage(HttpMethod.Get, package.Url);
             if (have > 0) request.Headers.Range = new RangeHeaderValue(have, null);
             using (var response = await GetAsync(request, token))

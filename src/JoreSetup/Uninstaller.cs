@@ -37,7 +37,7 @@ namespace JoreSetup
         /// <summary>The names of running programs whose file lies in the folder or below it, this process left out.</summary>
         public static List<string> RunningPrograms(string folder)
         {
-            string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string root = SetupEngine.FolderPrefix(folder);
             int self = Process.GetCurrentProcess().Id;
             var names = new List<string>();
             foreach (var process in Process.GetProcesses())

@@ -45,7 +45,7 @@ namespace JoreSetup.Tests
         public readonly List<string> Calls = new List<string>();
         public readonly Dictionary<StepId, StepState> Steps = new Dictionary<StepId, StepState>();
         public double LastOverall = -1;
-        public Action<int>? OnLost;
+        public Action? OnLost;
 
         public void Step(StepId id, StepState state, string detail, double? fraction, string? note = null)
         {
@@ -55,7 +55,7 @@ namespace JoreSetup.Tests
         public void ConnectionLost(int attempt, int secondsLeft, long keptBytes)
         {
             lock (Calls) Calls.Add($"lost {attempt} {secondsLeft}");
-            OnLost?.Invoke(secondsLeft);
+            OnLost?.Invoke();
         }
         public void ConnectionBack() { lock (Calls) Calls.Add("back"); }
         public void Log(string line) { }

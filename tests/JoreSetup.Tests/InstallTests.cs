@@ -17,7 +17,7 @@ namespace JoreSetup.Tests
         {
             reporter ??= new Reporter();
             var engine = new SetupEngine(Stubs.Options(target, source), reporter);
-            reporter.OnLost = _ => engine.TryNow();
+            reporter.OnLost = engine.TryNow;
             await engine.RunAsync(await engine.PrepareAsync(CancellationToken.None), CancellationToken.None);
             return target;
         }
