@@ -29,6 +29,7 @@ public partial class MainWindow : Window, ISetupReporter
     private CancellationTokenSource? cts;
     private bool installing;
     private bool finished;
+    private bool removing;
     private int lostAttempt;
 
     /// <summary>The installer.</summary>
@@ -299,6 +300,12 @@ public partial class MainWindow : Window, ISetupReporter
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
     {
+        // A removal cannot be cancelled, so the window stays open until it is over.
+        if (removing)
+        {
+            e.Cancel = true;
+            return;
+        }
         // Closing during a live run never closes at once. On Yes the token is cancelled and the
         // close is still refused; RunInstallAsync then catches the cancellation and calls Close
         // again, and that second call passes because the token is already cancelled.
@@ -382,9 +389,11 @@ public partial class MainWindow : Window, ISetupReporter
         UninstallCancel.IsEnabled = false;
         UninstallProgress.Visibility = Visibility.Visible;
         UninstallTitle.Text = "Removing…";
+        removing = true;
         try
         {
-            // The uninstall cannot be cancelled, which is why both buttons were disabled above.
+            // The uninstall cannot be cancelled, which is why both buttons were disabled above and
+            // OnClosing refuses to close.
             var kept = await Uninstaller.RemoveAsync(uninstallDir!, Progress, Log, CancellationToken.None);
             UninstallTitle.Text = "Removed. Thanks for playing!";
             UninstallText.Text = $"{SetupEngine.Layout.ProductName} is gone from this PC. Your account stays: install again any time from play.example."
@@ -404,6 +413,7 @@ public partial class MainWindow : Window, ISetupReporter
             RemoveButton.IsEnabled = true;
             UninstallCancel.IsEnabled = true;
         }
+        finally { removing = false; }
     }
 
     private void Progress(double fraction, string file)
