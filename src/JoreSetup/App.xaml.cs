@@ -35,7 +35,7 @@ namespace JoreSetup
             {
                 TargetDirectory = args.Value("--target") ?? Uninstaller.RegisteredFolder() ?? SetupOptions.DefaultTarget,
                 SourceUrl = args.Value("--source") ?? Environment.GetEnvironmentVariable("JORE_SETUP_SOURCE") ?? SetupOptions.DefaultSourceUrl,
-                CatalogUrl = args.Value("--catalog") ?? Environment.GetEnvironmentVariable("JORE_SETUP_CATALOG") ?? "https://launcher.example/launcher/mods.php",
+                CatalogUrl = args.Value("--catalog") ?? Environment.GetEnvironmentVariable("JORE_SETUP_CATALOG") ?? SetupOptions.DefaultCatalogUrl,
                 DesktopShortcut = !args.Has("--no-shortcut"),
                 StartMenuShortcut = !args.Has("--no-start-menu"),
                 OldJotacFolder = SetupEngine.Layout.IsJotac ? null : OldJotacFolder(args.Value("--old-jotac"))
@@ -132,10 +132,10 @@ namespace JoreSetup
                     {
                         var problem = Uninstaller.CheckFolder(folder!);
                         if (problem != null) { reporter.Log(problem); Shutdown(1); return; }
-                        var running2 = Uninstaller.RunningPrograms(folder!);
+                        var runningPrograms = Uninstaller.RunningPrograms(folder!);
                         // These exit codes match the silent install: 1 for a folder problem, 3 for
                         // running programs.
-                        if (running2.Count > 0) { reporter.Log("Close these programs first: " + string.Join(", ", running2)); Shutdown(3); return; }
+                        if (runningPrograms.Count > 0) { reporter.Log("Close these programs first: " + string.Join(", ", runningPrograms)); Shutdown(3); return; }
                         Uninstaller.RemoveAsync(folder!, (f, s) => { }, reporter.Log, CancellationToken.None).GetAwaiter().GetResult();
                         Shutdown(0);
                     }
