@@ -407,7 +407,7 @@ public partial class MainWindow : Window, ISetupReporter
         {
             Log("Uninstall failed: " + ex);
             UninstallTitle.Text = "Not everything could be removed";
-            UninstallErrorText.Text = ex is SetupException ? ex.Message : ex.Message;
+            UninstallErrorText.Text = ex.Message;
             UninstallError.Visibility = Visibility.Visible;
             RemoveButton.Content = "RETRY";
             RemoveButton.IsEnabled = true;
