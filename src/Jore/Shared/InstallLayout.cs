@@ -53,8 +53,8 @@ namespace Jore.Shared
             // renamed, for example "jorestarter.exe" to "jotacstarter.exe". Any other name passes
             // through.
             if (!IsJotac) return fileName;
-            if (string.Equals(fileName, Jore.StarterExe, System.StringComparison.OrdinalIgnoreCase)) return StarterExe;
-            if (string.Equals(fileName, Jore.MumbleExe, System.StringComparison.OrdinalIgnoreCase)) return MumbleExe;
+            if (string.Equals(fileName, Jore.StarterExe, StringComparison.OrdinalIgnoreCase)) return StarterExe;
+            if (string.Equals(fileName, Jore.MumbleExe, StringComparison.OrdinalIgnoreCase)) return MumbleExe;
             return fileName;
         }
 
